@@ -65,8 +65,7 @@ namespace Launchers.Tests
             string url = string.Format("http://127.0.0.1:{0}/", port);
             using (Process server = LauncherRun.Start("sollenor.dll", new string[] { "--no-browser", "--port", portText }))
             {
-                server.OutputDataReceived += (sender, e) => { };
-                server.ErrorDataReceived += (sender, e) => { };
+                // Drains the launcher's pipes so the server never blocks on a full one.
                 server.BeginOutputReadLine();
                 server.BeginErrorReadLine();
                 try
