@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace SollenorLauncher
 {
@@ -190,12 +191,15 @@ namespace SollenorLauncher
                 return "\"\"";
             }
             // Arguments without a space, quote or tab pass unchanged. Otherwise the argument is
-            // wrapped and embedded quotes escaped, e.g. a"b c becomes "a\"b c".
+            // wrapped and embedded quotes escaped, e.g. a"b c becomes "a\"b c". Backslashes are
+            // literal except before a quote, so those before an embedded or the closing quote are
+            // doubled, e.g. C:\My Dir\ becomes "C:\My Dir\\".
             if (!arg.Contains(" ") && !arg.Contains("\"") && !arg.Contains("\t"))
             {
                 return arg;
             }
-            return "\"" + arg.Replace("\"", "\\\"") + "\"";
+            string escaped = Regex.Replace(arg, @"(\\*)""", @"$1$1\""");
+            return "\"" + Regex.Replace(escaped, @"(\\+)\z", "$1$1") + "\"";
         }
 
         public static int Main(string[] args)

@@ -121,20 +121,24 @@ namespace SampleDesktopLauncher
             string pythonExe = FindPythonExecutable(!hasCliArgs);
 
             List<string> allArgs = new List<string>();
-            allArgs.Add("\"" + scriptPath + "\"");
+            allArgs.Add(scriptPath);
             if (args != null)
             {
                 foreach (string arg in args)
                 {
-                    // Only arguments containing spaces are quoted; embedded quotes are passed
-                    // through unchanged.
-                    allArgs.Add(arg.Contains(" ") ? "\"" + arg + "\"" : arg);
+                    // Passed as given; the argument list below keeps empty arguments and those with
+                    // spaces, quotes or tabs whole.
+                    allArgs.Add(arg);
                 }
             }
 
             ProcessStartInfo startInfo = new ProcessStartInfo();
             startInfo.FileName = pythonExe;
-            startInfo.Arguments = String.Join(" ", allArgs.ToArray());
+            // An argument list rather than one joined string, so no argument is re-split.
+            foreach (string arg in allArgs)
+            {
+                startInfo.ArgumentList.Add(arg);
+            }
             // The script's own folder becomes the working directory so relative paths inside it
             // resolve there.
             startInfo.WorkingDirectory = Path.GetDirectoryName(scriptPath)
