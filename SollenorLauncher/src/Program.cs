@@ -276,20 +276,19 @@ namespace SollenorLauncher
                 return 0;
             }
 
-            List<string> playbackArgList = new List<string>();
-            playbackArgList.Add("-m");
-            playbackArgList.Add("sollenor");
+            List<string> pythonArgList = new List<string>();
+            pythonArgList.Add("-m");
+            pythonArgList.Add("sollenor");
             // Every original argument is forwarded, including the launcher's own --port, --host
             // and --no-browser, so the Python module sees the same settings.
             foreach (string arg in args)
             {
-                playbackArgList.Add(QuoteArg(arg));
+                pythonArgList.Add(QuoteArg(arg));
             }
-            string playbackArgs = string.Join(" ", playbackArgList.ToArray());
 
             ProcessStartInfo psi = new ProcessStartInfo();
             psi.FileName = pythonExe;
-            psi.Arguments = playbackArgs;
+            psi.Arguments = string.Join(" ", pythonArgList);
             psi.WorkingDirectory = projectRoot;
             psi.UseShellExecute = false;
             psi.RedirectStandardOutput = false;
