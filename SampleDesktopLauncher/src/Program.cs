@@ -132,13 +132,8 @@ namespace SampleDesktopLauncher
                 }
             }
 
-            ProcessStartInfo startInfo = new ProcessStartInfo();
-            startInfo.FileName = pythonExe;
             // An argument list rather than one joined string, so no argument is re-split.
-            foreach (string arg in allArgs)
-            {
-                startInfo.ArgumentList.Add(arg);
-            }
+            ProcessStartInfo startInfo = new ProcessStartInfo(pythonExe, allArgs);
             // The script's own folder becomes the working directory so relative paths inside it
             // resolve there.
             startInfo.WorkingDirectory = Path.GetDirectoryName(scriptPath)
