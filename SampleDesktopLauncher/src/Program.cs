@@ -124,12 +124,9 @@ namespace SampleDesktopLauncher
             allArgs.Add(scriptPath);
             if (args != null)
             {
-                foreach (string arg in args)
-                {
-                    // Passed as given; the argument list below keeps empty arguments and those with
-                    // spaces, quotes or tabs whole.
-                    allArgs.Add(arg);
-                }
+                // Passed as given; the argument list below keeps empty arguments and those with
+                // spaces, quotes or tabs whole.
+                allArgs.AddRange(args);
             }
 
             // An argument list rather than one joined string, so no argument is re-split.
